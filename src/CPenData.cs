@@ -18,9 +18,8 @@ namespace DataStore
 	public class CPenData
 	{
 		/// <summary>
-		/// Speed and Trigger only read and write the cached fields and make no native call. Reset
-		/// passes new values to the library without updating them, so after Reset these fields can
-		/// differ from the last values sent.
+		/// Speed and Trigger only read and write the cached fields and make no native call. Init
+		/// and Reset keep them as the last values sent to the library.
 		/// </summary>
 		public int Speed
 		{
@@ -47,13 +46,14 @@ namespace DataStore
 		}
 
 		/// <summary>
-		/// Reset keeps the channel number from Init and, of the cached fields, updates only
-		/// m_FastMode.
+		/// Reset keeps the channel number from Init and updates the other cached fields.
 		/// </summary>
 		public void Reset(int Type, int DataByte, int Trigger, double TolVal, int Speed, int FastMode,int Method, int Decimal)
 		{
 			if(DataStore.IsCE)_Pen_Reset_CE(m_TagNo, Type, DataByte, Trigger, TolVal, Speed, FastMode,Method,Decimal);
 			else _Pen_Reset(m_TagNo, Type, DataByte, Trigger, TolVal, Speed, FastMode,Method,Decimal);
+			m_Speed = Speed;
+			m_Trigger = Trigger;
 			m_FastMode = FastMode;
 		}
 
@@ -98,13 +98,11 @@ namespace DataStore
 			//DataBuf and TimeBuf have sam length.
 			//返回 结束时间EndTime
 			ulong st=0;
-			// The time buffer is sized by Range while the copy loop runs over TimeBuf.Length, so
-			// TimeBuf must hold no more than Range entries. With Range 100 and a 120-entry
-			// TimeBuf, the loop throws at index 100.
+			// Only the Range times that were extracted are copied into TimeBuf.
 			ulong [] rgtm = new ulong[Range];
 			if(DataStore.IsCE)st = _Pen_ExtractRawData_CE(m_TagNo,DataStore.DateTimeToUnixTime(StartTime),DataBuf,rgtm,Range);
 			else st = _Pen_ExtractRawData(m_TagNo,DataStore.DateTimeToUnixTime(StartTime),DataBuf,rgtm,Range);
-			for (int i=0;i<TimeBuf.Length;i++)
+			for (int i=0;i<Range;i++)
 			{
 				TimeBuf[i] = DataStore.UnixTimeToDateTime(rgtm[i]);
 			}
@@ -224,7 +222,7 @@ namespace DataStore
 		//=============================================================================
 		private int m_TagNo=0;		//测量点位置 起始为0
 		/// <summary>
-		/// Speed starts at 1 until Init or the Speed setter changes it.
+		/// Speed starts at 1 until Init, Reset or the Speed setter changes it.
 		/// </summary>
 		private int m_Speed = 1;
 		private int m_Trigger = 0;

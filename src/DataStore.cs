@@ -552,7 +552,7 @@ namespace DataStore
             else
             { //Batch
                 Paths.AddRange(Directory.GetDirectories(DataPath));
-                Paths.Remove(DataPath + "\\DataLog");
+                Paths.RemoveAll(p => Path.GetFileName(p) == "DataLog");  //Mono joins with '/'
 
                 //Sorting
                 if (Paths.Count > 1)
@@ -937,6 +937,44 @@ namespace DataStore
 
                 this.ReBuildBatchPath();
                 DumpProc(1, MovePath, false);
+            }
+        }
+
+        public void LinkBackProc()
+        {
+            //Dump 之後 MoveDataLog 剩下的資料 (未清除, 中斷, 超過份數) 接回原資料夾
+            MovePath = GlobalFunctions.DataStorePath + "\\MoveDataLog";
+            if (!Directory.Exists(MovePath)) return;
+            SrcPath = GlobalFunctions.DataStorePath + "\\BatchDataLog";
+            bool bLinked = true;
+
+            lock (m_Storing)
+            {
+                List<string> DataPath = GetDataFolders(MovePath);
+                if (GlobalFunctions.Batch_Flg > 0) DataPath.Add(MovePath + "\\DataLog");
+                for (int j = 0; j < DataPath.Count; j++)
+                {
+                    string Src = DataPath[j], Dest = SrcPath + "\\" + (new DirectoryInfo(Src)).Name;
+                    if (GlobalFunctions.Batch_Flg > 0 && File.Exists(Src + "\\Batch.bin"))
+                    {//Batch Archive
+                        if (!Directory.Exists(Dest)) Directory.CreateDirectory(Dest);
+                        File.Copy(Src + "\\Batch.bin", Dest + "\\Batch.bin", true);
+                        Src += "\\DataLog";
+                        Dest += "\\DataLog";
+                    }
+                    if (!Directory.Exists(Src)) continue;
+                    if (!Directory.Exists(Dest)) Directory.CreateDirectory(Dest);
+
+                    DateTime[] Days = GetDays(Src);
+                    if (Days.Length == 0) continue;
+                    for (int i = 0; i < m_PenNum; i++)
+                    {
+                        if (!m_Pens[i].LinkData(Src, Dest, 1/*EncodePen*/, 0, DateTimeToUnixTime(Days[Days.Length - 1]), true/*IsClear*/, false))
+                            bLinked = false;
+                    }
+                }
+
+                if (bLinked) DeleteMoveFolder();  //接不回去的留給下次 PrepareForDump
             }
         }
 
