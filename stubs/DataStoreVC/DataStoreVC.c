@@ -213,22 +213,19 @@ static void pen_setup(int tag)
 
 #define LOCKED(...) do { pthread_mutex_lock(&g_lock); __VA_ARGS__; pthread_mutex_unlock(&g_lock); } while (0)
 
-void DataStore_Init(const uint16_t *path, const uint16_t *extPath, int num, double *pv, int realtime, int dailyFile)
+static void drop_pens(void)
 {
 	int i;
-	pthread_mutex_lock(&g_lock);
-	path_of(path, g_enc);
-	strcpy(g_dec, g_enc);
 	for (i = 0; i < MAX_PENS; i++) { free(g_pens[i].buf); memset(&g_pens[i], 0, sizeof(Pen)); }
 	g_clock = 0;
-	pthread_mutex_unlock(&g_lock);
 }
 
-void DeleteDataStore(void)
+void DataStore_Init(const uint16_t *path, const uint16_t *extPath, int num, double *pv, int realtime, int dailyFile)
 {
-	int i;
-	LOCKED(flush_all(); for (i = 0; i < MAX_PENS; i++) { free(g_pens[i].buf); memset(&g_pens[i], 0, sizeof(Pen)); });
+	LOCKED(path_of(path, g_enc); strcpy(g_dec, g_enc); drop_pens());
 }
+
+void DeleteDataStore(void) { LOCKED(flush_all(); drop_pens()); }
 
 void DataStore_Pen_Init(int tag, int type, int dataByte, int trigger, double tolVal, int speed, int fastMode, int method, int decimal)
 {
