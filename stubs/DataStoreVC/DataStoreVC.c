@@ -84,6 +84,13 @@ static void pen_file(char *out, const char *root, long day, int tag)
 	snprintf(out, PATH_LEN, "%s/%s/Tag%03d.dat", root, dn, tag);
 }
 
+/* the folder that holds path */
+static void parent_of(char *out, const char *path)
+{
+	snprintf(out, PATH_LEN, "%s", path);
+	*strrchr(out, '/') = 0;
+}
+
 static int cmp_long(const void *a, const void *b) { long x = *(const long *)a, y = *(const long *)b; return (x > y) - (x < y); }
 static int cmp_rec(const void *a, const void *b) { uint64_t x = ((const Rec *)a)->t, y = ((const Rec *)b)->t; return (x > y) - (x < y); }
 
@@ -182,8 +189,7 @@ static void flush_pen(int tag)
 		long day = day_of(p->buf[i].t);
 		for (j = i; j < p->len && day_of(p->buf[j].t) == day; j++) ;
 		pen_file(f, g_enc, day, tag);
-		snprintf(dn, PATH_LEN, "%s", f);
-		*strrchr(dn, '/') = 0;
+		parent_of(dn, f);
 		mkdirs(dn);
 		write_file(f, p->buf + i, j - i, "ab");
 		i = j;
@@ -402,8 +408,7 @@ static int merge_into(const char *src, const char *dest)
 	Recs rs = { NULL, 0 };
 	char dir[PATH_LEN];
 	int i, n = 0, ok;
-	snprintf(dir, PATH_LEN, "%s", dest);
-	*strrchr(dir, '/') = 0;
+	parent_of(dir, dest);
 	mkdir(dir, 0777);
 	read_file(dest, &rs);
 	read_file(src, &rs);
@@ -435,8 +440,7 @@ int DataStore_Pen_LinkData(int tag, const uint16_t *srcDir, const uint16_t *dest
 		if (!copied) ok = 0;
 		if (clear && (copied || isAuto)) {
 			unlink(sf);
-			snprintf(dn, PATH_LEN, "%s", sf);
-			*strrchr(dn, '/') = 0;
+			parent_of(dn, sf);
 			rmdir(dn);		/* once the day's last channel has gone */
 		}
 	}
