@@ -1101,7 +1101,7 @@ namespace DataStore
             while (!StopThread)
             {
                 Thread.Sleep(250);
-                if (StopStore) continue;
+                if (StopStore || m_PenNum == 0) continue;
 
                 lock (m_Storing)
                 {

@@ -82,7 +82,7 @@ namespace DataStore
 				Btn.Left = (Width - Btn.Width)/2;
 				Btn.Top = label1.Bottom + 2;
 				m_Btn = Btn;
-				if(Environment.OSVersion.Platform==PlatformID.WinCE)ClientSize = new Size(ClientSize.Width,ClientSize.Height+20);
+				if(Environment.OSVersion.Platform==PlatformID.WinCE)ClientSize = new Size(ClientSize.Width,ClientSize.Height+30);
 				else Height+=30;
 				Btn.Show();
 			}
@@ -94,7 +94,7 @@ namespace DataStore
 			if(Controls.Contains(m_Btn))
 			{
 				Controls.Remove(m_Btn);
-				if(Environment.OSVersion.Platform==PlatformID.WinCE)ClientSize = new Size(ClientSize.Width,ClientSize.Height-20);
+				if(Environment.OSVersion.Platform==PlatformID.WinCE)ClientSize = new Size(ClientSize.Width,ClientSize.Height-30);
 				else Height-=30;
 			}
 		}
@@ -125,6 +125,7 @@ namespace DataStore
 		{
 			System.Threading.Thread.Sleep(1000);
 			DialogResult = DialogResult.OK;
+			base.HideDlg();
 		}
 
 		public override void HideDlg()

@@ -112,7 +112,6 @@ namespace DataStore.Tests
 
 			Dlg.EndDialog();
 			Assert.Equal(DialogResult.OK, Dlg.DialogResult);
-			Dlg.HideDlg();
 			Assert.False(Dlg.Visible);
 			Assert.Empty(GlobalFunctions.Dlgs);
 		}

@@ -109,6 +109,11 @@ namespace DataStore.Tests
 			Assert.True(Empty.IsPause());
 			Empty.UserResume();
 			Assert.True(Empty.IsPause());
+			// Its store thread runs with no pen to store
+			DataStore.StopThread = false;
+			Empty.Start();
+			Thread.Sleep(400);
+			Empty.Stop();
 		}
 
 		[Fact]
