@@ -1167,10 +1167,10 @@ namespace DataStore
             if (!DataStore.SMT_Flg)
                 return new DateTime(dwTime);
 
-            if (dwTime < SMT_ST || dwTime >= (SMT_ET - 36000000000))
+            if (dwTime < SMT_ST || dwTime >= (SMT_ET - TimeSpan.TicksPerHour))
                 return new DateTime(dwTime);
             else
-                return new DateTime(dwTime + 36000000000);
+                return new DateTime(dwTime + TimeSpan.TicksPerHour);
         }
 
         public static ulong NTtoDST(ulong dwUnix)
@@ -1191,10 +1191,10 @@ namespace DataStore
             if (!DataStore.SMT_Flg)
                 return new DateTime(dwTime);
 
-            if (dwTime < SMT_ST || dwTime >= (SMT_ET - 36000000000))
+            if (dwTime < SMT_ST || dwTime >= (SMT_ET - TimeSpan.TicksPerHour))
                 return new DateTime(dwTime);
             else
-                return new DateTime(dwTime - 36000000000);
+                return new DateTime(dwTime - TimeSpan.TicksPerHour);
         }
 
         /////////////////////////////////////////////////////////////////////////////////////////////
