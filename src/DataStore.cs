@@ -407,7 +407,6 @@ namespace DataStore
         {
             GlobalFunctions.IsClearing = true;       //暫時不允許 ScreenSaver Show
             bool bClearAll = (Count == 0);
-            bool bDelFullYMD = false; //刪除年月日
             bool bNeedPause = false;  //Clear 所有資料夾 才做此判斷
             ulong dwST = 0, dwET = 0;
             DateTime dtST = this.GetStartTime(), dtET = dtST;
@@ -480,7 +479,7 @@ namespace DataStore
                     int nPercent = 0;
                     for (int i = 0; i < Count; i++)
                     {
-                        nPercent = (int)(((double)(i + 1) / (double)Count * 100));
+                        nPercent = (int)(((double)(i + 1) / Count * 100));
                         dlg.ChangeText(msg + nPercent.ToString() + "%");
                         Directory.Delete(DataPath[i], true);
                     }
@@ -582,11 +581,9 @@ namespace DataStore
         public bool DumpData(string DestPath, int Count, bool Auto)
         {
             ulong ClearET = 0;
-            DateTime ET;
             if (Auto)
             {
                 ClearET = (ulong)GetDumpClearEndTime(1, true);  //前2天 ~ yesterday
-                ET = DataStore.UnixTimeToDateTime(ClearET);
             }
             string OldDestPath = DestPath;
             DestPath += "\\DataStore";
