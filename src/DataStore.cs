@@ -500,8 +500,8 @@ namespace DataStore
 
         public bool CanDumpData()
         {
-            long SizeOfDataStore1 = DirSize(new DirectoryInfo(GlobalFunctions.DataStorePath));
-            return SizeOfDataStore1 <= 64 * 1024 * 1024;
+            long SizeOfDataStore = DirSize(new DirectoryInfo(GlobalFunctions.DataStorePath));
+            return SizeOfDataStore <= 64 * 1024 * 1024;
         }
 
         long DirSize(DirectoryInfo directory)
